@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using XanderUI;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
@@ -33,7 +32,7 @@ namespace PrinterApp
     {
         // Variables
         public string yourPrinterName = "POS80(2)";
-        private SerialPrinter printerEpsonBluetooth;
+        private static SerialPrinter printerEpsonBluetooth;
 
         public string space = " ";
         public Bitmap base64ImageToBitmap(string base64String)
@@ -1028,6 +1027,7 @@ namespace PrinterApp
                         Console.WriteLine("An error occurred: " + e.Message);
                     }
                 }
+                printer.PrintDocument();
             }
             else
             {
