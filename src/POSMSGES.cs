@@ -42,8 +42,11 @@ namespace PrinterApp
             byte[] imageBytes = Convert.FromBase64String(base64String);
             MemoryStream ms = new MemoryStream(imageBytes) { Position = 0 };
 
-            // Create a new Bitmap object and load the image from the stream
-            bmpReturn = (Bitmap)Image.FromStream(ms);
+            // Create a new Bitmap object and load the image from the stream; the copy no longer needs the stream
+            using (Image image = Image.FromStream(ms))
+            {
+                bmpReturn = new Bitmap(image);
+            }
 
             ms.Close();
 
@@ -427,19 +430,19 @@ namespace PrinterApp
                         arrayBuilder.Append(emitter.LeftAlign());
                     }
 
+                    // ESC ! sets every style at once, so each style keeps the ones set before it
+                    PrintStyle style = PrintStyle.None;
                     if (!isSize && contentItem.size.ToString().Equals("1"))
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleWidth));
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleHeight));
+                        style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                     }
                     else if (!isSize && contentItem.size.ToString().Equals("2"))
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleWidth));
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleHeight));
+                        style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                     }
                     else if (!isSize && contentItem.size.ToString().Equals("3"))
                     {
-                        arrayBuilder.Append(emitter.Print("\u001BE\u0001"));
+                        style = PrintStyle.Bold;
                     }
                     else
                     {
@@ -448,20 +451,22 @@ namespace PrinterApp
 
                     if (!isBold && !isUnderline && contentItem.bold && contentItem.underline)
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.Bold));
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.Underline));
+                        style |= PrintStyle.Bold | PrintStyle.Underline;
+                        arrayBuilder.Append(emitter.SetStyles(style));
                     }
                     else if (!isBold && !isUnderline && contentItem.bold && !contentItem.underline)
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.Bold));
+                        style |= PrintStyle.Bold;
+                        arrayBuilder.Append(emitter.SetStyles(style));
                     }
                     else if (!isBold && !isUnderline && contentItem.underline && !contentItem.bold)
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.Underline));
+                        style |= PrintStyle.Underline;
+                        arrayBuilder.Append(emitter.SetStyles(style));
                     }
                     else
                     {
-                        arrayBuilder.Append(emitter.SetStyles(PrintStyle.None));
+                        arrayBuilder.Append(emitter.SetStyles(style));
                     }
 
                     if (!isBarCode && isValue)
@@ -511,7 +516,7 @@ namespace PrinterApp
                     {
                         if (contentItem.fontType.ToString().Equals("B"))
                         {
-                            arrayBuilder.Append(emitter.SetStyles(PrintStyle.FontB));
+                            arrayBuilder.Append(emitter.SetStyles(style | PrintStyle.FontB));
                             arrayBuilder.Append(emitter.Print("\x1BP\x01"));
                             arrayBuilder.Append(emitter.PrintLine(contentItem.value.ToString()));
                         }
@@ -530,7 +535,7 @@ namespace PrinterApp
                     {
                         if (contentItem.fontType.ToString().Equals("D"))
                         {
-                            arrayBuilder.Append(emitter.SetStyles(PrintStyle.FontB));
+                            arrayBuilder.Append(emitter.SetStyles(style | PrintStyle.FontB));
                             arrayBuilder.Append(emitter.Print("\x1BU\x01"));
                             arrayBuilder.Append(emitter.PrintLine(contentItem.value.ToString()));
                         }
@@ -787,16 +792,20 @@ namespace PrinterApp
                             // Constrain to physical printer width
                             Bitmap bmResized = new Bitmap(rawImage, new Size(printerWidthInPixels, rawImage.Height * printerWidthInPixels / rawImage.Width));
 
-                            string tempGraphicPath = Path.Combine(Path.GetTempPath(), "graphicReceipt.png");
+                            string tempGraphicPath = Path.GetTempFileName();
                             bmResized.Save(tempGraphicPath, ImageFormat.Png);
+                            rawImage.Dispose();
+                            bmResized.Dispose();
 
                             arrayBuilder.Append(emitter.CenterAlign());
                             IEnumerable<byte> imageBytes = EscPrinter.GetImageBytes(tempGraphicPath, 0, -1);
+                            File.Delete(tempGraphicPath);
                             arrayBuilder.Append(imageBytes);
                         }
                         catch (Exception ex)
                         {
                             Console.WriteLine("Graphic receipt error: " + ex.Message);
+                            throw;
                         }
                     }
                 }
@@ -813,11 +822,14 @@ namespace PrinterApp
                             int desiredWidth = 370;
                             Bitmap bmResized = new Bitmap(rawImage, new Size(desiredWidth, rawImage.Height * desiredWidth / rawImage.Width));
 
-                            string tempPathLogo = Path.Combine(Path.GetTempPath(), "logo.png");
+                            string tempPathLogo = Path.GetTempFileName();
                             bmResized.Save(tempPathLogo, ImageFormat.Png);
+                            rawImage.Dispose();
+                            bmResized.Dispose();
 
                             arrayBuilder.Append(emitter.CenterAlign());
                             IEnumerable<byte> logoBytes = EscPrinter.GetImageBytes(tempPathLogo, 0, -1);
+                            File.Delete(tempPathLogo);
                             arrayBuilder.Append(logoBytes);
                         }
                         catch (Exception ex)
@@ -866,27 +878,19 @@ namespace PrinterApp
                                 arrayBuilder.Append(emitter.LeftAlign());
                             }
 
-                            // Wrap text to the line length and print each line separately
-                            string rawValue = contentItem.value.ToString();
-                            string printableValue = rawValue.EndsWith("\n") || rawValue.EndsWith("\r\n")
-                                       ? rawValue
-                                       : WrapText(rawValue, lineLength);
-                            PrintTextWithNewLineHandling(arrayBuilder, emitter, printableValue, printableValue.Contains("\n"));
-
-
+                            // ESC ! sets every style at once, so each style keeps the ones set before it
+                            PrintStyle style = PrintStyle.None;
                             if (!isSize && contentItem.size.ToString().Equals("1"))
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleWidth));
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleHeight));
+                                style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                             }
                             else if (!isSize && contentItem.size.ToString().Equals("2"))
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleWidth));
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.DoubleHeight));
+                                style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                             }
                             else if (!isSize && contentItem.size.ToString().Equals("3"))
                             {
-                                arrayBuilder.Append(emitter.Print("\u001BE\u0001"));
+                                style = PrintStyle.Bold;
                             }
                             else
                             {
@@ -895,21 +899,30 @@ namespace PrinterApp
 
                             if (!isBold && !isUnderline && contentItem.bold && contentItem.underline)
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.Bold));
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.Underline));
+                                style |= PrintStyle.Bold | PrintStyle.Underline;
+                                arrayBuilder.Append(emitter.SetStyles(style));
                             }
                             else if (!isBold && !isUnderline && contentItem.bold && !contentItem.underline)
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.Bold));
+                                style |= PrintStyle.Bold;
+                                arrayBuilder.Append(emitter.SetStyles(style));
                             }
                             else if (!isBold && !isUnderline && contentItem.underline && !contentItem.bold)
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.Underline));
+                                style |= PrintStyle.Underline;
+                                arrayBuilder.Append(emitter.SetStyles(style));
                             }
                             else
                             {
-                                arrayBuilder.Append(emitter.SetStyles(PrintStyle.None));
+                                arrayBuilder.Append(emitter.SetStyles(style));
                             }
+
+                            // Wrap text to the line length and print each line separately
+                            string rawValue = contentItem.value.ToString();
+                            string printableValue = rawValue.EndsWith("\n") || rawValue.EndsWith("\r\n")
+                                       ? rawValue
+                                       : WrapText(rawValue, lineLength);
+                            PrintTextWithNewLineHandling(arrayBuilder, emitter, printableValue, printableValue.Contains("\n"));
 
                             bool isBlankValue = string.IsNullOrWhiteSpace(contentItem.value.ToString());
                             if (!isBarCode && isBlankValue)
@@ -962,7 +975,7 @@ namespace PrinterApp
 
                 try
                 {
-                    printer.WriteAsync(arrayBuilder.ToArray());
+                    printer.WriteAsync(arrayBuilder.ToArray()).GetAwaiter().GetResult();
                     Console.WriteLine("Write successful");
                 }
                 catch (Exception e)
@@ -1025,6 +1038,7 @@ namespace PrinterApp
                     catch (Exception e)
                     {
                         Console.WriteLine("An error occurred: " + e.Message);
+                        throw;
                     }
                 }
                 printer.PrintDocument();

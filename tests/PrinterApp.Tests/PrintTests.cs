@@ -13,13 +13,14 @@ namespace PrinterApp.Tests
         public void NetworkTextReceipt()
         {
             string printed = Service.PrintOverNetwork("{'openDrawer':true,'autoCut':true,'topLogoBase64String':'" + Service.Png(8, 4) + "','content':[" +
-                "{'value':'Title\\n','bold':true,'align':'center','paperSize':80}," +
+                "{'value':'Title\\n','bold':true,'align':'center','paperSize':80},{'value':'Big\\n','size':'2','underline':true,'paperSize':80}," +
                 "{'value':'Item\\t','paperSize':80},{'value':'2\\t','paperSize':80},{'value':'10.00\\n','align':'right','paperSize':80}," +
                 Barcode + "," + QrCode + ",{'value':'','separator':'-','paperSize':80}]}");
 
             Assert.StartsWith("\u001Bp\0", printed);
             Assert.Contains("\u001Ba\x01" + Service.Raster(47, 185), printed);
-            Assert.Contains("\u001Ba\x01Title\n\u001B!\0\u001B!\x08", printed);
+            Assert.Contains("\u001Ba\x01\u001B!\0\u001B!\x08Title\n", printed);
+            Assert.Contains("\u001B!\xB0" + "Big\n", printed);
             Assert.Contains("Item".PadRight(16) + "2".PadRight(16) + "10.00".PadLeft(16) + "\n", printed);
             Assert.Contains("\u001Dh\xFF\u001Dw\x03\u001DH\0\u001Dk\x49\x08{BBC-123", printed);
             Assert.Contains("\u001D(k\x03\01C\x03\u001D(k\x03\01E\x32\u001D(k\x09\01P0QR-456\u001D(k\x03\01Q0", printed);
@@ -41,7 +42,7 @@ namespace PrinterApp.Tests
         {
             string port = Path.GetTempFileName();
             string receipt = "{'printerName':'BLUETOOTH=" + port + "','autoCut':true,'content':[" +
-                "{'value':'Alpha\\n','fontType':'A'},{'value':'Bravo\\n','fontType':'B'},{'value':'Charlie\\n','fontType':'C'}," +
+                "{'value':'Alpha\\n','fontType':'A'},{'value':'Bravo\\n','fontType':'B','bold':true,'size':'1'},{'value':'Charlie\\n','fontType':'C'}," +
                 "{'value':'Delta\\n','fontType':'D'},{'value':'Echo\\n','fontType':'E'}," +
                 Barcode + "," + QrCode + ",{'value':'','separator':'='}]}";
 
@@ -51,7 +52,7 @@ namespace PrinterApp.Tests
             string printed = Service.Latin1(File.ReadAllBytes(port));
             File.Delete(port);
             Assert.Contains("\u001BP\x01" + "Alpha\n", printed);
-            Assert.Contains("\u001B!\x01\u001BP\x01" + "Bravo\n", printed);
+            Assert.Contains("\u001B!\x39\u001BP\x01" + "Bravo\n", printed);
             Assert.Contains("\u001BT\x01" + "Charlie\n", printed);
             Assert.Contains("\u001B!\x01\u001BU\x01" + "Delta\n", printed);
             Assert.Contains("\u001BU\x01" + "Echo\n", printed);

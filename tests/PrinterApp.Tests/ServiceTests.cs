@@ -51,6 +51,9 @@ namespace PrinterApp.Tests
             JObject notJson = Service.Reply("not json");
             Assert.Equal("error", (string)notJson["status"]);
             Assert.StartsWith("Unexpected character", (string)notJson["message"]);
+
+            JObject noNetworkPrinter = Service.Reply("{\"printerName\":\"IP=127.0.0.1:" + Service.FreePort() + "\",\"content\":[{\"value\":\"x\\n\",\"paperSize\":80}]}");
+            Assert.Equal("error", (string)noNetworkPrinter["status"]);
         }
     }
 }
