@@ -395,13 +395,13 @@ namespace PrinterApp
                 {
 
                     Content contentItem = JsonConvert.DeserializeObject<Content>(item.ToString());
-                    bool isValue = contentItem.value.ToString().IsNullOrEmpty();
-                    bool isBold = contentItem.bold.ToString().IsNullOrEmpty();
-                    bool isUnderline = contentItem.underline.ToString().IsNullOrEmpty();
-                    bool isFontType = contentItem.fontType.ToString().IsNullOrEmpty();
-                    bool isSize = contentItem.size.ToString().IsNullOrEmpty();
-                    bool isBarCode = contentItem.barcode.ToString().IsNullOrEmpty();
-                    bool isQrCode = contentItem.qrcode.ToString().IsNullOrEmpty();
+                    bool isValueEmpty = contentItem.value.ToString().IsNullOrEmpty();
+                    bool isBoldEmpty = contentItem.bold.ToString().IsNullOrEmpty();
+                    bool isUnderlineEmpty = contentItem.underline.ToString().IsNullOrEmpty();
+                    bool isFontTypeEmpty = contentItem.fontType.ToString().IsNullOrEmpty();
+                    bool isSizeEmpty = contentItem.size.ToString().IsNullOrEmpty();
+                    bool isBarCodeEmpty = contentItem.barcode.ToString().IsNullOrEmpty();
+                    bool isQrCodeEmpty = contentItem.qrcode.ToString().IsNullOrEmpty();
 
                     if (!contentItem.align.ToString().IsNullOrEmpty())
                     {
@@ -432,15 +432,15 @@ namespace PrinterApp
 
                     // ESC ! sets every style at once, so each style keeps the ones set before it
                     PrintStyle style = PrintStyle.None;
-                    if (!isSize && contentItem.size.ToString().Equals("1"))
+                    if (!isSizeEmpty && contentItem.size.ToString().Equals("1"))
                     {
                         style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                     }
-                    else if (!isSize && contentItem.size.ToString().Equals("2"))
+                    else if (!isSizeEmpty && contentItem.size.ToString().Equals("2"))
                     {
                         style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                     }
-                    else if (!isSize && contentItem.size.ToString().Equals("3"))
+                    else if (!isSizeEmpty && contentItem.size.ToString().Equals("3"))
                     {
                         style = PrintStyle.Bold;
                     }
@@ -449,17 +449,17 @@ namespace PrinterApp
                         arrayBuilder.Append(emitter.SetStyles(PrintStyle.None));
                     }
 
-                    if (!isBold && !isUnderline && contentItem.bold && contentItem.underline)
+                    if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && contentItem.underline)
                     {
                         style |= PrintStyle.Bold | PrintStyle.Underline;
                         arrayBuilder.Append(emitter.SetStyles(style));
                     }
-                    else if (!isBold && !isUnderline && contentItem.bold && !contentItem.underline)
+                    else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && !contentItem.underline)
                     {
                         style |= PrintStyle.Bold;
                         arrayBuilder.Append(emitter.SetStyles(style));
                     }
-                    else if (!isBold && !isUnderline && contentItem.underline && !contentItem.bold)
+                    else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.underline && !contentItem.bold)
                     {
                         style |= PrintStyle.Underline;
                         arrayBuilder.Append(emitter.SetStyles(style));
@@ -469,7 +469,7 @@ namespace PrinterApp
                         arrayBuilder.Append(emitter.SetStyles(style));
                     }
 
-                    if (!isBarCode && isValue)
+                    if (!isBarCodeEmpty && isValueEmpty)
                     {
                         arrayBuilder.Append(emitter.SetBarcodeHeightInDots(300));
                         arrayBuilder.Append(emitter.SetBarWidth(BarWidth.Thin));
@@ -479,19 +479,19 @@ namespace PrinterApp
                     }
 
                     bool isBlankValue = string.IsNullOrWhiteSpace(contentItem.value.ToString());
-                    if (!isQrCode && isBlankValue && !isSize)
+                    if (!isQrCodeEmpty && isBlankValue && !isSizeEmpty)
                     {
                         if (contentItem.size.ToString().Equals("1"))
                         {
                             arrayBuilder.Append(emitter.PrintQRCode(contentItem.qrcode.ToString(), TwoDimensionCodeType.QRCODE_MODEL2, Size2DCode.NORMAL, CorrectionLevel2DCode.PERCENT_7));
                             arrayBuilder.Append(emitter.PrintLine(""));
                         }
-                        else if (!isSize && contentItem.size.ToString().Equals("2"))
+                        else if (!isSizeEmpty && contentItem.size.ToString().Equals("2"))
                         {
                             arrayBuilder.Append(emitter.PrintQRCode(contentItem.qrcode.ToString(), TwoDimensionCodeType.QRCODE_MODEL2, Size2DCode.LARGE, CorrectionLevel2DCode.PERCENT_7));
                             arrayBuilder.Append(emitter.PrintLine(""));
                         }
-                        else if (!isSize && contentItem.size.ToString().Equals("0"))
+                        else if (!isSizeEmpty && contentItem.size.ToString().Equals("0"))
                         {
                             arrayBuilder.Append(emitter.PrintQRCode(contentItem.qrcode.ToString(), TwoDimensionCodeType.QRCODE_MODEL2, Size2DCode.SMALL, CorrectionLevel2DCode.PERCENT_7));
                             arrayBuilder.Append(emitter.PrintLine(""));
@@ -503,7 +503,7 @@ namespace PrinterApp
                         }
                     }
 
-                    if (!isValue && !isFontType)
+                    if (!isValueEmpty && !isFontTypeEmpty)
                     {
                         if (contentItem.fontType.ToString().Equals("A"))
                         {
@@ -512,7 +512,7 @@ namespace PrinterApp
                         }
                     }
 
-                    if (!isValue && !isFontType)
+                    if (!isValueEmpty && !isFontTypeEmpty)
                     {
                         if (contentItem.fontType.ToString().Equals("B"))
                         {
@@ -522,7 +522,7 @@ namespace PrinterApp
                         }
                     }
 
-                    if (!isValue && !isFontType)
+                    if (!isValueEmpty && !isFontTypeEmpty)
                     {
                         if (contentItem.fontType.ToString().Equals("C"))
                         {
@@ -531,7 +531,7 @@ namespace PrinterApp
                         }
                     }
 
-                    if (!isValue && !isFontType)
+                    if (!isValueEmpty && !isFontTypeEmpty)
                     {
                         if (contentItem.fontType.ToString().Equals("D"))
                         {
@@ -541,7 +541,7 @@ namespace PrinterApp
                         }
                     }
 
-                    if (!isValue && !isFontType)
+                    if (!isValueEmpty && !isFontTypeEmpty)
                     {
                         if (contentItem.fontType.ToString().Equals("E"))
                         {
@@ -845,11 +845,11 @@ namespace PrinterApp
                         foreach (var item in mergedContent)
                         {
                             Content contentItem = JsonConvert.DeserializeObject<Content>(item.ToString());
-                            bool isBold = contentItem.bold.ToString().IsNullOrEmpty();
-                            bool isUnderline = contentItem.underline.ToString().IsNullOrEmpty();
-                            bool isSize = contentItem.size.ToString().IsNullOrEmpty();
-                            bool isBarCode = contentItem.barcode.ToString().IsNullOrEmpty();
-                            bool isQrCode = contentItem.qrcode.ToString().IsNullOrEmpty();
+                            bool isBoldEmpty = contentItem.bold.ToString().IsNullOrEmpty();
+                            bool isUnderlineEmpty = contentItem.underline.ToString().IsNullOrEmpty();
+                            bool isSizeEmpty = contentItem.size.ToString().IsNullOrEmpty();
+                            bool isBarCodeEmpty = contentItem.barcode.ToString().IsNullOrEmpty();
+                            bool isQrCodeEmpty = contentItem.qrcode.ToString().IsNullOrEmpty();
 
                             if (!contentItem.align.ToString().IsNullOrEmpty())
                             {
@@ -880,15 +880,15 @@ namespace PrinterApp
 
                             // ESC ! sets every style at once, so each style keeps the ones set before it
                             PrintStyle style = PrintStyle.None;
-                            if (!isSize && contentItem.size.ToString().Equals("1"))
+                            if (!isSizeEmpty && contentItem.size.ToString().Equals("1"))
                             {
                                 style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                             }
-                            else if (!isSize && contentItem.size.ToString().Equals("2"))
+                            else if (!isSizeEmpty && contentItem.size.ToString().Equals("2"))
                             {
                                 style = PrintStyle.DoubleWidth | PrintStyle.DoubleHeight;
                             }
-                            else if (!isSize && contentItem.size.ToString().Equals("3"))
+                            else if (!isSizeEmpty && contentItem.size.ToString().Equals("3"))
                             {
                                 style = PrintStyle.Bold;
                             }
@@ -897,17 +897,17 @@ namespace PrinterApp
                                 arrayBuilder.Append(emitter.SetStyles(PrintStyle.None));
                             }
 
-                            if (!isBold && !isUnderline && contentItem.bold && contentItem.underline)
+                            if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && contentItem.underline)
                             {
                                 style |= PrintStyle.Bold | PrintStyle.Underline;
                                 arrayBuilder.Append(emitter.SetStyles(style));
                             }
-                            else if (!isBold && !isUnderline && contentItem.bold && !contentItem.underline)
+                            else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && !contentItem.underline)
                             {
                                 style |= PrintStyle.Bold;
                                 arrayBuilder.Append(emitter.SetStyles(style));
                             }
-                            else if (!isBold && !isUnderline && contentItem.underline && !contentItem.bold)
+                            else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.underline && !contentItem.bold)
                             {
                                 style |= PrintStyle.Underline;
                                 arrayBuilder.Append(emitter.SetStyles(style));
@@ -925,7 +925,7 @@ namespace PrinterApp
                             PrintTextWithNewLineHandling(arrayBuilder, emitter, printableValue, printableValue.Contains("\n"));
 
                             bool isBlankValue = string.IsNullOrWhiteSpace(contentItem.value.ToString());
-                            if (!isBarCode && isBlankValue)
+                            if (!isBarCodeEmpty && isBlankValue)
                             {
                                 arrayBuilder.Append(emitter.SetBarcodeHeightInDots(300));
                                 arrayBuilder.Append(emitter.SetBarWidth(barWidth));
@@ -934,7 +934,7 @@ namespace PrinterApp
                                 arrayBuilder.Append(emitter.PrintLine(""));
                             }
 
-                            if (!isQrCode && isBlankValue && !isSize)
+                            if (!isQrCodeEmpty && isBlankValue && !isSizeEmpty)
                             {
                                 arrayBuilder.Append(emitter.PrintQRCode(contentItem.qrcode.ToString(), TwoDimensionCodeType.QRCODE_MODEL2, qrSize, CorrectionLevel2DCode.PERCENT_25));
                                 arrayBuilder.Append(emitter.PrintLine(""));
@@ -1118,13 +1118,13 @@ namespace PrinterApp
                         printer.BoldMode(PrinterModeState.Off);
                         printer.UnderlineMode(PrinterModeState.Off);
 
-                        bool isValue = contentItem.value.ToString().IsNullOrEmpty();
-                        bool isBold = contentItem.bold.ToString().IsNullOrEmpty();
-                        bool isUnderline = contentItem.underline.ToString().IsNullOrEmpty();
-                        bool isFontType = contentItem.fontType.ToString().IsNullOrEmpty();
-                        bool isSize = contentItem.size.ToString().IsNullOrEmpty();
-                        bool isBarCode = contentItem.barcode.ToString().IsNullOrEmpty();
-                        bool isQrCode = contentItem.qrcode.ToString().IsNullOrEmpty();
+                        bool isValueEmpty = contentItem.value.ToString().IsNullOrEmpty();
+                        bool isBoldEmpty = contentItem.bold.ToString().IsNullOrEmpty();
+                        bool isUnderlineEmpty = contentItem.underline.ToString().IsNullOrEmpty();
+                        bool isFontTypeEmpty = contentItem.fontType.ToString().IsNullOrEmpty();
+                        bool isSizeEmpty = contentItem.size.ToString().IsNullOrEmpty();
+                        bool isBarCodeEmpty = contentItem.barcode.ToString().IsNullOrEmpty();
+                        bool isQrCodeEmpty = contentItem.qrcode.ToString().IsNullOrEmpty();
 
                         if (!contentItem.align.ToString().IsNullOrEmpty())
                         {
@@ -1150,15 +1150,15 @@ namespace PrinterApp
                             printer.AlignLeft();
                         }
 
-                        if (!isSize && contentItem.size.ToString().Equals("1"))
+                        if (!isSizeEmpty && contentItem.size.ToString().Equals("1"))
                         {
                             printer.NormalWidth();
                         }
-                        else if (!isSize && contentItem.size.ToString().Equals("2"))
+                        else if (!isSizeEmpty && contentItem.size.ToString().Equals("2"))
                         {
                             printer.DoubleWidth2();
                         }
-                        else if (!isSize && contentItem.size.ToString().Equals("3"))
+                        else if (!isSizeEmpty && contentItem.size.ToString().Equals("3"))
                         {
                             printer.DoubleWidth3();
                         }
@@ -1167,16 +1167,16 @@ namespace PrinterApp
                             printer.NormalWidth();
                         }
 
-                        if (!isBold && !isUnderline && contentItem.bold && contentItem.underline)
+                        if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && contentItem.underline)
                         {
                             printer.BoldMode(PrinterModeState.On);
                             printer.UnderlineMode(PrinterModeState.On);
                         }
-                        else if (!isBold && !isUnderline && contentItem.bold && !contentItem.underline)
+                        else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.bold && !contentItem.underline)
                         {
                             printer.BoldMode(PrinterModeState.On);
                         }
-                        else if (!isBold && !isUnderline && contentItem.underline && !contentItem.bold)
+                        else if (!isBoldEmpty && !isUnderlineEmpty && contentItem.underline && !contentItem.bold)
                         {
                             printer.UnderlineMode(PrinterModeState.On);
                         }
@@ -1186,17 +1186,17 @@ namespace PrinterApp
                             printer.UnderlineMode(PrinterModeState.Off);
                         }
 
-                        if (!isBarCode)
+                        if (!isBarCodeEmpty)
                         {
                             printer.Code128(contentItem.barcode.ToString(), Positions.NotPrint);
                         }
 
-                        if (!isQrCode && !isSize)
+                        if (!isQrCodeEmpty && !isSizeEmpty)
                         {
                             printer.QrCode(contentItem.qrcode.ToString(), QrCodeSize.Size1);
                         }
 
-                        if (!contentItem.logoBase64String.ToString().IsNullOrEmpty() && isValue)
+                        if (!contentItem.logoBase64String.ToString().IsNullOrEmpty() && isValueEmpty)
                         {
                             Bitmap bm = new Bitmap(base64ImageToBitmap(contentItem.logoBase64String.ToString()));
                             printer.Image(bm);
@@ -1205,7 +1205,7 @@ namespace PrinterApp
                         int paperSize = (int)((JObject)recieptJsonClass.content[0])["paperSize"];
                         int paperWidth = GetPaperWidth(paperSize);
 
-                        if (!isValue && !isFontType)
+                        if (!isValueEmpty && !isFontTypeEmpty)
                         {
                             string rawVal = contentItem.value.ToString();
                             string printableVal = rawVal.EndsWith("\n") || rawVal.EndsWith("\r\n")
