@@ -93,8 +93,7 @@ namespace PrinterApp
 
         public string stringEndToAddSpace(string n, int l)
         {
-            string s = "";
-            s = n;
+            string s = n;
             for (int i = 0; i < l - n.Length; i++)
             {
                 s = s + space;
@@ -1053,7 +1052,6 @@ namespace PrinterApp
                         var rawLogo = new Bitmap(base64ImageToBitmap(recieptJsonClass.topLogoBase64String.ToString()));
                         
                         int originalWidth = rawLogo.Width;
-                        int desiredWidth = (int)originalWidth; 
                         
                         int emptyLeft = 0;
                         int emptyRight = 0;
@@ -1089,11 +1087,7 @@ namespace PrinterApp
                         using (Graphics graphics = Graphics.FromImage(bmResized))
                         {
                             graphics.FillRectangle(System.Drawing.Brushes.White, 0, 0, totalCanvasWidth, rawLogo.Height);
-                            
-                            int pasteWidth = desiredWidth;
-                            int pasteHeight = rawLogo.Height;
-                            
-                            graphics.DrawImage(rawLogo, emptyLeft, 0, pasteWidth, pasteHeight);
+                            graphics.DrawImage(rawLogo, emptyLeft, 0, originalWidth, rawLogo.Height);
                         }
                         
                         printer.AlignCenter();
@@ -1247,10 +1241,7 @@ namespace PrinterApp
                             char separator = contentItem.separator.ToCharArray()[0];
                             
                             // Separator spans the character width of the paper
-                            int paperSizeVal = (int)((JObject)recieptJsonClass.content[0])["paperSize"];
-                            int lineLength = GetPaperWidth(paperSizeVal);
-                            
-                            string lines = new string(separator, lineLength);
+                            string lines = new string(separator, paperWidth);
                             printer.Font(lines, Fonts.FontA);
                         }
                     }
