@@ -91,24 +91,24 @@ namespace PrinterApp
             }
         }
 
-        public string stringEndToAddSpace(string n, int l)
+        public string stringEndToAddSpace(string text, int width)
         {
-            string s = n;
-            for (int i = 0; i < l - n.Length; i++)
+            string s = text;
+            for (int i = 0; i < width - text.Length; i++)
             {
                 s = s + space;
             }
             return s;
         }
 
-        public string stringFrontToAddSpace(string n, int l)
+        public string stringFrontToAddSpace(string text, int spaces)
         {
             string s = "";
-            for (int i = 0; i < l; i++)
+            for (int i = 0; i < spaces; i++)
             {
                 s = s + space;
             }
-            return s + n;
+            return s + text;
         }
 
         /// <summary>
